@@ -122,7 +122,7 @@ public sealed class ClipboardCaptureService
                     }
 
                     break;
-                case ClipKind.RichText when !string.IsNullOrWhiteSpace(item.HtmlContent):
+                case ClipKind.Html when !string.IsNullOrWhiteSpace(item.HtmlContent):
                     {
                         var data = new DataObject();
                         var cfHtml = item.HtmlContent.Contains("Version:0.9", StringComparison.Ordinal)
@@ -156,7 +156,7 @@ public sealed class ClipboardCaptureService
         }
 
         var plainKind = TypeClassifier.ClassifyText(plain).Kind;
-        var shouldTreatAsPlain = plainKind is ClipKind.Url or ClipKind.Email;
+        var shouldTreatAsPlain = plainKind is ClipKind.Link;
         if (shouldTreatAsPlain && !LooksLikeRichDocument(fragment))
         {
             var plainItem = CaptureText(plain);
@@ -166,7 +166,7 @@ public sealed class ClipboardCaptureService
 
         return new ClipItem
         {
-            Kind = ClipKind.RichText,
+            Kind = ClipKind.Html,
             Preview = HtmlClipboardHelper.ToPlainPreview(html, 180),
             TextContent = plain,
             HtmlContent = html,
