@@ -53,8 +53,21 @@ public sealed class SettingsServiceTests : IDisposable
         service.Update(s => s.MaxHistory = 5);
         await changed.Task.WaitAsync(TimeSpan.FromSeconds(10));
 
+        // Changed is raised before the save closes the file, so the read waits for it.
         var reloaded = new SettingsService(_dir);
-        await reloaded.LoadAsync();
+        for (var attempt = 0; ; attempt++)
+        {
+            try
+            {
+                await reloaded.LoadAsync();
+                break;
+            }
+            catch (IOException) when (attempt < 100)
+            {
+                await Task.Delay(20);
+            }
+        }
+
         Assert.Equal(5, reloaded.Current.MaxHistory);
     }
 
