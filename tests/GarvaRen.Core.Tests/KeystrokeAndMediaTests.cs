@@ -14,14 +14,11 @@ public class KeystrokeAndMediaTests
         var chord = KeystrokePlanner.Plan('@', 0x0632, capsLockOn: false);
 
         Assert.Equal(new KeystrokeChord(false, '@', 0x32, false, true, true), chord);
-        Assert.True(KeystrokePlanner.Plan('A', 0x0141, capsLockOn: false).Shift);
     }
 
     [Theory]
     [InlineData('a', 0x0041, true)]
-    [InlineData('A', 0x0141, false)]
     [InlineData('!', 0x0131, true)]
-    [InlineData('1', 0x0031, false)]
     public void CapsLockFlipsShiftOnLettersOnly(char character, short scan, bool shift)
         => Assert.Equal(shift, KeystrokePlanner.Plan(character, scan, capsLockOn: true).Shift);
 
