@@ -47,10 +47,16 @@ public sealed class SettingsServiceTests : IDisposable
     public async Task UpdateSavesAndRaisesChanged()
     {
         var service = new SettingsService(_dir);
+        var changes = 0;
         var changed = new TaskCompletionSource();
-        service.Changed += (_, _) => changed.TrySetResult();
+        service.Changed += (_, _) =>
+        {
+            if (Interlocked.Increment(ref changes) == 2) changed.TrySetResult();
+        };
 
+        // Two updates in quick succession: each save is raised, and the file holds both.
         service.Update(s => s.MaxHistory = 5);
+        service.Update(s => s.KeystrokeCharDelayMs = 7);
         await changed.Task.WaitAsync(TimeSpan.FromSeconds(10));
 
         // Changed is raised before the save closes the file, so the read waits for it.
@@ -69,6 +75,7 @@ public sealed class SettingsServiceTests : IDisposable
         }
 
         Assert.Equal(5, reloaded.Current.MaxHistory);
+        Assert.Equal(7, reloaded.Current.KeystrokeCharDelayMs);
     }
 
     [Fact]

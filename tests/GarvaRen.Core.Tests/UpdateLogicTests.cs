@@ -16,15 +16,15 @@ public class UpdateLogicTests
         var manifest = UpdateLogic.ParseManifest(Manifest(), UpdateArtifactKind.Setup);
         Assert.Equal(new UpdateManifest("1.2.3", "GarvaRen-1.2.3-setup.exe", Sha, 1024, "2026-11-30T10:00:00Z"), manifest);
 
-        var portable = UpdateLogic.ParseManifest(Manifest(url: "GarvaRen-1.2.3-portable.exe"), UpdateArtifactKind.Portable);
-        Assert.Equal("GarvaRen-1.2.3-portable.exe", portable.Url);
+        var portable = UpdateLogic.ParseManifest(Manifest(url: "GarvaRen-1.2.3-portable.zip"), UpdateArtifactKind.Portable);
+        Assert.Equal("GarvaRen-1.2.3-portable.zip", portable.Url);
     }
 
     public static TheoryData<string> BadManifests => new()
     {
         "{ not json",
         "[]",
-        Manifest(url: "GarvaRen-1.2.3-portable.exe"),
+        Manifest(url: "GarvaRen-1.2.3-portable.zip"),
         Manifest(version: "1.2", url: "GarvaRen-1.2-setup.exe"),
         Manifest(sha: "short=="),
         Manifest(size: "0"),

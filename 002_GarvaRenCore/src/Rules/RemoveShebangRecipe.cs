@@ -8,10 +8,10 @@ namespace GarvaRen.Core.Rules;
 public sealed partial class RemoveShebangRecipe : IRuleRecipe
 {
     /// <summary>
-    /// Multiline lets ^ match after any newline, so count: 1 removes the first "#!" line anywhere;
-    /// a final line with no trailing newline is never removed.
+    /// Without Multiline, ^ matches only at the start of the text, so only a leading "#!" line is
+    /// removed; a final line with no trailing newline is never removed.
     /// </summary>
-    [GeneratedRegex(@"^#!.+\n", RegexOptions.Multiline)]
+    [GeneratedRegex(@"^#!.+\n")]
     private static partial Regex Shebang();
 
     /// <summary>

@@ -7,6 +7,7 @@ public sealed class SettingsService : ISettingsService
 {
     private readonly string _path;
     private readonly JsonSerializerOptions _jsonOptions = new() { WriteIndented = true };
+    private readonly SemaphoreSlim _saveLock = new(1, 1);
 
     public AppSettings Current { get; private set; } = new();
 
@@ -39,14 +40,22 @@ public sealed class SettingsService : ISettingsService
 
     public async Task SaveAsync()
     {
-        await using FileStream stream = File.Create(_path);
-        await JsonSerializer.SerializeAsync(stream, Current, _jsonOptions).ConfigureAwait(false);
-        Changed?.Invoke(this, EventArgs.Empty);
+        await _saveLock.WaitAsync().ConfigureAwait(false);
+        try
+        {
+            await using FileStream stream = File.Create(_path);
+            await JsonSerializer.SerializeAsync(stream, Current, _jsonOptions).ConfigureAwait(false);
+            Changed?.Invoke(this, EventArgs.Empty);
+        }
+        finally
+        {
+            _saveLock.Release();
+        }
     }
 
     /// <summary>
     /// The save is not awaited, so Update returns before the file is written and save errors go
-    /// unobserved; overlapping saves can contend for the file.
+    /// unobserved; saves run one at a time, so the last one writes the latest settings.
     /// </summary>
     public void Update(Action<AppSettings> mutate)
     {

@@ -89,12 +89,14 @@ public static partial class TypeClassifier
 
     public static string? DetectLanguage(string text)
     {
-        if (Shebang().IsMatch(text))
+        Match shebang = Shebang().Match(text);
+        if (shebang.Success)
         {
-            if (text.Contains("python", StringComparison.OrdinalIgnoreCase))
+            // Only the shebang line names the interpreter; the body may mention others.
+            if (shebang.Value.Contains("python", StringComparison.OrdinalIgnoreCase))
                 return "python";
-            if (text.Contains("node", StringComparison.OrdinalIgnoreCase)
-                || text.Contains("javascript", StringComparison.OrdinalIgnoreCase))
+            if (shebang.Value.Contains("node", StringComparison.OrdinalIgnoreCase)
+                || shebang.Value.Contains("javascript", StringComparison.OrdinalIgnoreCase))
                 return "javascript";
             // Any other shebang counts as bash.
             return "bash";

@@ -35,7 +35,7 @@ public static class UpdateLogic
     /// <summary>Returns the stable filename for an artifact kind and version.</summary>
     public static string ExpectedFileName(UpdateArtifactKind kind, string version) => kind == UpdateArtifactKind.Setup
         ? $"GarvaRen-{version}-setup.exe"
-        : $"GarvaRen-{version}-portable.exe";
+        : $"GarvaRen-{version}-portable.zip";
 
     /// <summary>Compares two stable major.minor.patch versions.</summary>
     /// <returns>Less than zero when <paramref name="left"/> is older.</returns>
