@@ -75,6 +75,8 @@ public sealed class ClipboardCaptureService
 
         if (string.Equals(item.ContentHash, _lastHash, StringComparison.Ordinal))
         {
+            // A repeat is not stored, so the media file just copied for it is removed again.
+            _store.DiscardMedia([item]);
             return;
         }
 
@@ -119,6 +121,11 @@ public sealed class ClipboardCaptureService
                         {
                             System.Windows.Clipboard.SetFileDropList(collection);
                         }
+                        else
+                        {
+                            // Nothing is set, so no clipboard update comes to take the suppression.
+                            Interlocked.Decrement(ref _suppressCount);
+                        }
                     }
 
                     break;
@@ -140,6 +147,9 @@ public sealed class ClipboardCaptureService
         }
         catch
         {
+            // The clipboard was not set, so the next real copy must not be suppressed.
+            Interlocked.Decrement(ref _suppressCount);
+            throw;
         }
     }
 
@@ -150,7 +160,7 @@ public sealed class ClipboardCaptureService
             ? System.Windows.Clipboard.GetText(TextDataFormat.UnicodeText)
             : HtmlClipboardHelper.ToPlainPreview(html, 50000);
         var fragment = HtmlClipboardHelper.ExtractFragment(html);
-        if (fragment.Length < 8 || (!fragment.Contains('<') && string.IsNullOrWhiteSpace(html)))
+        if (fragment.Length < 8 || (!fragment.Contains('<') && !string.IsNullOrWhiteSpace(plain)))
         {
             return CaptureText(plain);
         }

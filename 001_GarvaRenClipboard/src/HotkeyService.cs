@@ -43,8 +43,11 @@ public sealed class HotkeyService : IDisposable
         const uint noRepeat = 0x4000;
         if (!NativeMethods.RegisterHotKey(_source.Handle, ShelfHotkeyId, modifiers | noRepeat, (uint)System.Windows.Input.KeyInterop.VirtualKeyFromKey(System.Windows.Input.Key.V)))
         {
+            // The error is read first, since releasing the hook and window can overwrite it.
+            var error = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
+            Dispose();
             throw new InvalidOperationException(
-                $"RegisterHotKey (Ctrl+Shift+V) failed: {System.Runtime.InteropServices.Marshal.GetLastWin32Error()}.");
+                $"RegisterHotKey (Ctrl+Shift+V) failed: {error}.");
         }
 
         _typeHotkeyRegistered = NativeMethods.RegisterHotKey(
