@@ -32,12 +32,12 @@ public static class PasteSimulator
         {
             if (foregroundThread != 0 && foregroundThread != currentThread)
             {
-                attachedTarget = NativeMethods.AttachThreadInput(currentThread, foregroundThread, true);
+                attachedForeground = NativeMethods.AttachThreadInput(currentThread, foregroundThread, true);
             }
 
             if (targetThread != 0 && targetThread != currentThread && targetThread != foregroundThread)
             {
-                attachedForeground = NativeMethods.AttachThreadInput(currentThread, targetThread, true);
+                attachedTarget = NativeMethods.AttachThreadInput(currentThread, targetThread, true);
             }
 
             NativeMethods.ShowWindow(hwnd, NativeMethods.SwRestore);
@@ -46,12 +46,12 @@ public static class PasteSimulator
         }
         finally
         {
-            if (attachedForeground)
+            if (attachedTarget)
             {
                 NativeMethods.AttachThreadInput(currentThread, targetThread, false);
             }
 
-            if (attachedTarget)
+            if (attachedForeground)
             {
                 NativeMethods.AttachThreadInput(currentThread, foregroundThread, false);
             }
