@@ -108,7 +108,7 @@ public sealed class ClipboardCaptureService
                 case ClipKind.Files when item.FilesJson is not null:
                     {
                         var paths = JsonSerializer.Deserialize<string[]>(item.FilesJson) ?? [];
-                        var collection = new System.Collections.Specialized.StringCollection();
+                        var collection = new StringCollection();
                         foreach (var path in paths)
                         {
                             if (File.Exists(path))
@@ -134,9 +134,9 @@ public sealed class ClipboardCaptureService
                         var data = new DataObject();
                         var cfHtml = item.HtmlContent.Contains("Version:0.9", StringComparison.Ordinal)
                             ? item.HtmlContent
-                            : HtmlClipboardHelper.ToCfHtml(item.HtmlContent!);
+                            : HtmlClipboardHelper.ToCfHtml(item.HtmlContent);
                         data.SetText(cfHtml, TextDataFormat.Html);
-                        data.SetText(item.TextContent ?? HtmlClipboardHelper.ToPlainPreview(item.HtmlContent!, 10000), TextDataFormat.UnicodeText);
+                        data.SetText(item.TextContent ?? HtmlClipboardHelper.ToPlainPreview(item.HtmlContent, 10000), TextDataFormat.UnicodeText);
                         System.Windows.Clipboard.SetDataObject(data, copy: true);
                         break;
                     }
@@ -165,9 +165,7 @@ public sealed class ClipboardCaptureService
             return CaptureText(plain);
         }
 
-        var plainKind = TypeClassifier.ClassifyText(plain).Kind;
-        var shouldTreatAsPlain = plainKind is ClipKind.Link;
-        if (shouldTreatAsPlain && !LooksLikeRichDocument(fragment))
+        if (TypeClassifier.ClassifyText(plain).Kind is ClipKind.Link && !LooksLikeRichDocument(fragment))
         {
             var plainItem = CaptureText(plain);
             plainItem.HtmlContent = html;
@@ -211,8 +209,7 @@ public sealed class ClipboardCaptureService
 
     private async Task<ClipItem?> CaptureFilesOrMediaAsync()
     {
-        var library = System.Windows.Clipboard.GetFileDropList();
-        var paths = library.Cast<string>().Where(File.Exists).ToArray();
+        var paths = System.Windows.Clipboard.GetFileDropList().Cast<string>().Where(File.Exists).ToArray();
 
         if (paths.Length == 1 && MediaFormats.IsVideoFile(paths[0]))
         {
